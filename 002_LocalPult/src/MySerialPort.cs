@@ -110,7 +110,11 @@ public class MySerialPort : System.IO.Ports.SerialPort
             this.WriteTimeout = 500;
             this.ReadTimeout = 500;
             this.Parity = Parity.Even;
-            this.ParityReplace = 0;
+            try
+            {
+                this.ParityReplace = 0;
+            }
+            catch (NotImplementedException) { } // a runtime without ParityReplace keeps its default
             this.ReadBufferSize = 0x10000;
             this.WriteBufferSize = 0x400;
 
@@ -284,7 +288,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
                     .GetField("internalSerialStream",
                         System.Reflection.BindingFlags.Instance |
                         System.Reflection.BindingFlags.NonPublic)
-                    .GetValue(p);
+                    ?.GetValue(p); // a runtime without this field has no stream to stop
                 if (s != null)
                 {
                     // get reference to internalSerialStream.eventRunner
