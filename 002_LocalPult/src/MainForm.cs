@@ -14,7 +14,9 @@ namespace LocalPult
     private readonly TextBox requestBox = new TextBox();
     private readonly TextBox pageBox = new TextBox();
     private readonly ProgressBar progressBar = new ProgressBar();
-    private readonly Label statusLabel = new Label();
+    private readonly StatusStrip statusStrip = new StatusStrip();
+    private readonly ToolStripStatusLabel portLabel = new ToolStripStatusLabel();
+    private readonly ToolStripStatusLabel requestLabel = new ToolStripStatusLabel();
     private MySerialPort port;
 
     public MainForm()
@@ -28,11 +30,12 @@ namespace LocalPult
       pageBox.ReadOnly = true;
       pageBox.ScrollBars = ScrollBars.Both;
       progressBar.Dock = DockStyle.Bottom;
-      statusLabel.Dock = DockStyle.Bottom;
+      statusStrip.Items.Add(portLabel);
+      statusStrip.Items.Add(requestLabel);
       Controls.Add(pageBox);
       Controls.Add(requestBox);
       Controls.Add(progressBar);
-      Controls.Add(statusLabel);
+      Controls.Add(statusStrip);
       Load += MainForm_Load;
       FormClosing += MainForm_FormClosing;
     }
@@ -49,9 +52,9 @@ namespace LocalPult
       port.ProgressBarProcess += (s, val) => progressBar.Value = val;
       port.ProgressBarStop += (s, a) => progressBar.Value = 0;
       port.WriteToDocument += port_WriteToDocument;
-      port.FileProgressStart += (s, a) => statusLabel.Text = "Loading " + port.GetQueueTekFileName();
+      port.FileProgressStart += (s, a) => requestLabel.Text = "Loading " + port.GetQueueTekFileName();
       port.DeviceConnected += (s, name, needCRC) => ShowPort(name, needCRC);
-      port.DeviceUnConnected += (s, a) => statusLabel.Text = "Device not connected";
+      port.DeviceUnConnected += (s, a) => portLabel.Text = "Device not connected";
       // The reader thread decodes the device's answer to BREAK, so it runs before the search.
       port.StartThreads();
       SearchDevice();
@@ -67,12 +70,12 @@ namespace LocalPult
         port.StartExchange();
       }
       else
-        statusLabel.Text = "Device not found";
+        portLabel.Text = "Device not found";
     }
 
     private void ShowPort(string name, bool needCRC)
     {
-      statusLabel.Text = name + (needCRC ? ", CRC" : ", no CRC");
+      portLabel.Text = name + (needCRC ? ", CRC" : ", no CRC");
     }
 
     private void port_WriteToDocument(object sender, EventArgs e)
