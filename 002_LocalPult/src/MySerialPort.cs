@@ -353,8 +353,13 @@ public class MySerialPort : System.IO.Ports.SerialPort
                 {
                     if (this.IsOpen)
                     {
-                        this.DiscardInBuffer();
-                        this.DiscardOutBuffer();
+                        // A removed device's buffers can't be discarded; its port is closed all the same.
+                        try
+                        {
+                            this.DiscardInBuffer();
+                            this.DiscardOutBuffer();
+                        }
+                        catch { }
                         SafeClose(this);
                     }
                 }
