@@ -88,12 +88,12 @@ namespace Device
     }
 
     /// <summary>
-    /// Writes one frame from the device: address 0x80, flags, offset (most significant byte
-    /// first), data length, data and, in CRC mode, the CRC low byte first.
+    /// One frame from the device: address 0x80, flags, offset (most significant byte first), data
+    /// length, data and, in CRC mode, the CRC low byte first.
     /// </summary>
-    public void SendFrame(byte flags, int offset, byte[] data, int start, int count)
+    public byte[] Frame(byte flags, int offset, byte[] data, int start, int count)
     {
-      var frame = new byte[count + 9];
+      var frame = new byte[count + (crc ? 9 : 7)];
       frame[0] = 0x80;
       frame[1] = flags;
       frame[2] = (byte)(offset >> 24);
@@ -102,26 +102,26 @@ namespace Device
       frame[5] = (byte)offset;
       frame[6] = (byte)count;
       Array.Copy(data, start, frame, 7, count);
-      int length = count + 7;
       if (crc)
       {
         frame[1] |= CRC_FRAME;
-        ushort sum = LocalPult.Crc16.ComputeChecksum(frame, length);
+        ushort sum = LocalPult.Crc16.ComputeChecksum(frame, count + 7);
         if ((sum & 0xFF) == 0)
         {
           frame[1] |= REP_CRC_FRAME;
-          sum = LocalPult.Crc16.ComputeChecksum(frame, length);
+          sum = LocalPult.Crc16.ComputeChecksum(frame, count + 7);
         }
-        frame[length++] = (byte)sum;
-        frame[length++] = (byte)(sum >> 8);
+        frame[count + 7] = (byte)sum;
+        frame[count + 8] = (byte)(sum >> 8);
       }
-      Write(frame, length);
+      return frame;
     }
 
-    private void Write(byte[] frame, int length)
+    /// <summary>Writes bytes to LocalPult as they are.</summary>
+    public void Write(byte[] bytes)
     {
       lock (lockWrite)
-        write(master, frame, (IntPtr)length);
+        write(master, bytes, (IntPtr)bytes.Length);
     }
 
     private void Run()
@@ -178,7 +178,7 @@ namespace Device
       {
         case BREAK_FRAME:
           request.SetLength(0);
-          SendFrame(BREAK_FRAME, 0, frame, 7, 0);
+          Write(Frame(BREAK_FRAME, 0, frame, 7, 0));
           break;
         case ACK_FRAME:
           lock (lockWrite)
@@ -191,7 +191,7 @@ namespace Device
           if ((flags & START_FRAME) != 0)
             request.SetLength(0);
           request.Write(frame, 7, count);
-          SendFrame(ACK_FRAME, offset + count, frame, 7, 0);
+          Write(Frame(ACK_FRAME, offset + count, frame, 7, 0));
           if ((flags & END_FRAME) != 0)
             Serve(Win1251Encoding.GetString(request.ToArray()));
           break;
@@ -230,7 +230,7 @@ namespace Device
         flags |= START_FRAME;
       if (offset + count == answer.Length)
         flags |= END_FRAME;
-      SendFrame(flags, offset, answer, offset, count);
+      Write(Frame(flags, offset, answer, offset, count));
       answerOffset = offset;
       sentAt = Environment.TickCount;
     }
