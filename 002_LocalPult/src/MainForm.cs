@@ -58,7 +58,15 @@ namespace LocalPult
       // The reader thread decodes the device's answer to BREAK, so it runs before the search.
       port.StartThreads();
       SearchDevice();
-      SerialPortService.PortsChanged += (s, a) => BeginInvoke((MethodInvoker)SearchDevice);
+      SerialPortService.PortsChanged += SerialPortService_PortsChanged;
+    }
+
+    /// <summary>
+    /// Raised off the UI thread when a serial port disappears: the device is searched for again.
+    /// </summary>
+    private void SerialPortService_PortsChanged(object sender, System.Management.EventArrivedEventArgs e)
+    {
+      BeginInvoke((MethodInvoker)SearchDevice);
     }
 
     private void SearchDevice()
@@ -95,6 +103,7 @@ namespace LocalPult
 
     private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
     {
+      SerialPortService.PortsChanged -= SerialPortService_PortsChanged;
       port.StopThreads();
       port.CloseCOMPort();
       SerialPortService.CleanUp();
