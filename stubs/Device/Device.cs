@@ -23,7 +23,6 @@ namespace Device
     public const byte END_FRAME = 0x02;
     public const byte ACK_FRAME = 0x04;
     public const byte BREAK_FRAME = 0x08;
-    public const byte REW_FRAME = 0x10;
     public const byte REP_CRC_FRAME = 0x20;
     public const byte CRC_FRAME = 0x40;
 
@@ -180,7 +179,7 @@ namespace Device
           request.SetLength(0);
           Write(Frame(BREAK_FRAME, 0, frame, 7, 0));
           break;
-        case ACK_FRAME:
+        case ACK_FRAME: // REW comes as ACK with flag 0x10: both name the offset to send from
           lock (lockWrite)
             if (offset < answer.Length)
               SendAnswerFrom(offset);
@@ -202,9 +201,9 @@ namespace Device
     private void Serve(string line)
     {
       string[] words = line.Split(new[] { ' ' }, 3);
-      string page;
-      if (words[0] == "GET" && words.Length > 1 && File.Exists(Path.Combine(www, words[1].TrimStart('/'))))
-        page = File.ReadAllText(Path.Combine(www, words[1].TrimStart('/')));
+      string page, file = Path.Combine(www, words.Length > 1 ? words[1].TrimStart('/') : "");
+      if (words[0] == "GET" && File.Exists(file))
+        page = File.ReadAllText(file);
       else if (words[0] == "POST" && words.Length > 1)
         page = "<html><body><h1>Posted to " + words[1] + "</h1><pre>" + (words.Length > 2 ? words[2] : "") + "</pre></body></html>";
       else
@@ -223,7 +222,6 @@ namespace Device
     /// </summary>
     private void SendAnswerFrom(int offset)
     {
-      offset = Math.Max(0, Math.Min(offset, answer.Length));
       int count = Math.Min(crc ? 55 : 57, answer.Length - offset);
       byte flags = MID_FRAME;
       if (offset == 0)
