@@ -915,257 +915,14 @@ public class MySerialPort : System.IO.Ports.SerialPort
 
             int prev_bytes = 0;
 
-            while (true)
+            try
             {
-                if (worker.CancellationPending)
-                {
-                    e.Cancel = true;
-                    break;
-                }
-                // Проверка количества символов, ожидающих чтения в порту
-                lock (lockThis)
-                {
-                    try
-                    {
-                        if (this.IsOpen)
-                            buff_length = this.BytesToRead;
-                        else
-                            buff_length = 0;
-                    }
-                    catch
-                    {
-                        buff_length = 0;
-                    }
-                }
-                // Проверяем, нужно ли отправить запрос на возобновление связи
-                if (this.timer.ElapsedMilliseconds > WaitTimerTimeout)
-                {
-                    if (this.timer.IsACK != null)
-                    {
-                        if ((bool)timer.IsACK)
-                            Send_ACK(this.WaitHTMLPointer);
-                        else
-                            Send_ACK_REW(this.WaitHTMLPointer);
-                    }
-                    // Перезапускаем таймер
-                    this.timer.Reset();
-                    this.timer.Start();
-                }
-                while (buff_length > 0)
+                while (true)
                 {
                     if (worker.CancellationPending)
                     {
                         e.Cancel = true;
                         break;
-                    }
-                    // Проверяем, нужно ли очистить компорт
-                    lock (lockClean)
-                    {
-                        // The writer sets this flag when a new request starts. Any partial frame
-                        // left over from the previous answer is then dropped instead of being
-                        // joined to new bytes.
-                        if (this.NeedCleanBrokenBuff)
-                        {
-                            this.NeedCleanBrokenBuff = false;
-                            if (prev_bytes > 0)
-                                prev_bytes = 0;
-                        }
-                    }
-                    if (prev_bytes > 0)
-                    {
-                        // The held partial frame goes first, and the new read lands after it.
-                        // buff_length then counts both parts.
-                        Array.Copy(buff2, 0, buff, 0, prev_bytes);
-                        lock (lockThis)
-                        {
-                            try
-                            {
-                                if (this.IsOpen)
-                                    this.Read(buff, prev_bytes, buff_length);
-                            }
-                            catch
-                            {
-                                break;
-                            }
-                        }
-                        buff_length += prev_bytes;
-                        prev_bytes = 0;
-                    }
-                    else
-                    {
-                        lock (lockThis)
-                        {
-                            try
-                            {
-                                if (this.IsOpen)
-                                    this.Read(buff, 0, buff_length);
-                            }
-                            catch
-                            {
-                                break;
-                            }
-                        }
-                    }
-                    // Числа, посылаемые Хостом
-                    // В этом цикле по каждому байту принимаемых данных проверим - являются ли они смещениями
-                    int i = 0;
-                    while (buff_length > 0)
-                    {
-                        if (buff[0 + i] == 0x80) 
-                        {
-                            // проверим, содержит ли пакет CRC
-                            int copy_buff_length;
-                            if ((buff[1 + i] & CRC_FRAME) == CRC_FRAME)
-                            {
-                                // Проверяем, какая длина полезных данных
-                                if (buff_length >= 9)
-                                {
-                                    // The total length is the 7-byte header, plus the data length
-                                    // at byte 6, plus 2 CRC bytes. A data length of 20 gives a
-                                    // 29-byte frame.
-                                    if ((NeedCRC == null) || ((bool)NeedCRC))
-                                        copy_buff_length = buff[6 + i] + 9;
-                                    else
-                                    {
-                                        i++;
-                                        buff_length--;
-                                        continue;
-                                    }
-                                }
-                                else
-                                    copy_buff_length = buff_length + 1;
-                            }
-                            else
-                            {
-                                // Проверяем, какая длина полезных данных
-                                if (buff_length >= 7)
-                                {
-                                    if ((NeedCRC == null) || (!(bool)NeedCRC))
-                                        copy_buff_length = buff[6 + i] + 7;
-                                    else
-                                    {
-                                        // A frame without a CRC is skipped byte by byte once CRC
-                                        // mode is on. The same applies to a CRC frame when CRC
-                                        // mode is off (see above). This keeps a stray 0x80 in the
-                                        // data from being taken as a header.
-                                        i++;
-                                        buff_length--;
-                                        continue;
-                                    }
-                                }
-                                else
-                                    copy_buff_length = buff_length + 1;
-                            }
-
-                            // A declared length longer than 64 bytes cannot be a real frame, so
-                            // this 0x80 is treated as noise.
-                            if (copy_buff_length > FullFrameLength)
-                            {
-                                i++;
-                                buff_length--;
-                                continue;
-                            }
-
-                            // Исследуем, достаточно ли байтов в принятом буфере для формирования полного пакета.
-                            // Если нет - нужно дозаполнить буфер, если да - обработать имеющиеся байты
-                            if (copy_buff_length > buff_length)
-                            {
-                                Array.Copy(buff, i, buff2, 0, buff_length);
-                                prev_bytes = buff_length;
-                                break;
-                            }
-
-                            // Создание буфера, с которым работает функция обработки принятых данных
-                            Array.Copy(buff, i, buff1, 0, copy_buff_length);
- 
-                            // Обработка принятого пакета
-                            PacketDecodeResult CurPacketDecodeStatus = Get_Mess_From_Array(worker, buff1, copy_buff_length);
-
-                            // Проверка, последний ли это пакет в посылке - если да, отправляем ответ, и перезапускаем таймер
-                            bool NeedSendAnswer = ((buff_length - copy_buff_length) < FullFrameLength);
-
-                            // В сих operator switch выявление результатов декодирования
-                            switch (CurPacketDecodeStatus)
-                            {
-                                // Пакет принят корректно - отсылаем ответ
-                                case PacketDecodeResult.pdrOk:
-                                    // если был пакет - завершаем таймер с пакетом ошибки crc
-                                    if (timer.IsRunning)
-                                        timer.Reset();
-                                    if (NeedSendAnswer)
-                                    {
-                                        Send_ACK(this.WaitHTMLPointer); //отправляем только если это последний пакет
-                                        this.timer.IsACK = true;
-                                        this.timer.Start();
-                                    }
-                                    i += copy_buff_length;
-                                    buff_length -= copy_buff_length;
-                                    break;
-                                // Ошибка декодирования команды и CRC
-                                case PacketDecodeResult.pdrError:
-                                    i++;
-                                    buff_length--;
-                                    break;
-                                case PacketDecodeResult.pdrBadCRC:
-                                    if (NeedSendAnswer)
-                                        if (!timer.IsRunning) // первый битый пакет
-                                        {
-                                            Send_ACK(this.WaitHTMLPointer); //отправляем только если это последний кусок и этот пакет с ошибкой контрольной суммы
-                                            this.timer.IsACK = true;
-                                            this.timer.Start();
-                                        }
-                                    // A frame with a bad CRC is not skipped whole. Scanning moves
-                                    // one byte forward, since a real header may start inside it.
-                                    i++;
-                                    buff_length--;
-                                    break;
-                                // Данные прибыли не в том месте
-                                case PacketDecodeResult.pdrWrongPacketOffset:
-                                    // если смещение отличается, то запрашиваем ач
-                                    if (this.WaitHTMLPointer != this.REWLastPos)
-                                    {
-                                        Send_ACK_REW(this.WaitHTMLPointer); //отправляем только если не запрошен еще
-                                        this.REWLastPos = this.WaitHTMLPointer; //сохранили что запросили кусок обратно
-                                        this.timer.IsACK = false;
-                                        this.timer.Start();
-                                    }
-                                    i += copy_buff_length;
-                                    buff_length -= copy_buff_length;
-                                    break;
-
-                                // Пакет - лицевой, отправляем успешнее подтверждение и очищаем буфер данных
-                                case PacketDecodeResult.pdrEndOfFile:
-                                    // если был запрос - завершаем таймер
-                                    if (timer.IsRunning)
-                                    {
-                                        timer.Reset();
-                                    }
-                                    Send_ACK(this.WaitHTMLPointer);
-                                    this.REWLastPos = 0;
-                                    this.WaitHTMLPointer = 0;
-                                    i += copy_buff_length;
-                                    buff_length -= copy_buff_length;
-                                    break;
-                                case PacketDecodeResult.pdrACK:
-                                case PacketDecodeResult.pdrBREAK:
-                                    if (timer.IsRunning)
-                                        timer.Reset();
-
-                                    i += copy_buff_length;
-                                    buff_length -= copy_buff_length;
-                                    break;
-                                // Неизвестная ошибка - (всегда недостижимо)
-                                default:
-                                    i++;
-                                    buff_length--;
-                                    break;
-                            }
-                        }
-                        else
-                        {
-                            i++;
-                            buff_length--;
-                        }
                     }
                     // Проверка количества символов, ожидающих чтения в порту
                     lock (lockThis)
@@ -1182,10 +939,263 @@ public class MySerialPort : System.IO.Ports.SerialPort
                             buff_length = 0;
                         }
                     }
+                    // Проверяем, нужно ли отправить запрос на возобновление связи
+                    if (this.timer.ElapsedMilliseconds > WaitTimerTimeout)
+                    {
+                        if (this.timer.IsACK != null)
+                        {
+                            if ((bool)timer.IsACK)
+                                Send_ACK(this.WaitHTMLPointer);
+                            else
+                                Send_ACK_REW(this.WaitHTMLPointer);
+                        }
+                        // Перезапускаем таймер
+                        this.timer.Reset();
+                        this.timer.Start();
+                    }
+                    while (buff_length > 0)
+                    {
+                        if (worker.CancellationPending)
+                        {
+                            e.Cancel = true;
+                            break;
+                        }
+                        // Проверяем, нужно ли очистить компорт
+                        lock (lockClean)
+                        {
+                            // The writer sets this flag when a new request starts. Any partial frame
+                            // left over from the previous answer is then dropped instead of being
+                            // joined to new bytes.
+                            if (this.NeedCleanBrokenBuff)
+                            {
+                                this.NeedCleanBrokenBuff = false;
+                                if (prev_bytes > 0)
+                                    prev_bytes = 0;
+                            }
+                        }
+                        if (prev_bytes > 0)
+                        {
+                            // The held partial frame goes first, and the new read lands after it.
+                            // buff_length then counts both parts.
+                            Array.Copy(buff2, 0, buff, 0, prev_bytes);
+                            lock (lockThis)
+                            {
+                                try
+                                {
+                                    if (this.IsOpen)
+                                        buff_length = this.Read(buff, prev_bytes, buff_length);
+                                    else
+                                        buff_length = 0;
+                                }
+                                catch
+                                {
+                                    break;
+                                }
+                            }
+                            buff_length += prev_bytes;
+                            prev_bytes = 0;
+                        }
+                        else
+                        {
+                            lock (lockThis)
+                            {
+                                try
+                                {
+                                    if (this.IsOpen)
+                                        buff_length = this.Read(buff, 0, buff_length);
+                                    else
+                                        buff_length = 0;
+                                }
+                                catch
+                                {
+                                    break;
+                                }
+                            }
+                        }
+                        // Числа, посылаемые Хостом
+                        // В этом цикле по каждому байту принимаемых данных проверим - являются ли они смещениями
+                        int i = 0;
+                        while (buff_length > 0)
+                        {
+                            if (buff[0 + i] == 0x80) 
+                            {
+                                // проверим, содержит ли пакет CRC
+                                int copy_buff_length;
+                                if ((buff[1 + i] & CRC_FRAME) == CRC_FRAME)
+                                {
+                                    // Проверяем, какая длина полезных данных
+                                    if (buff_length >= 9)
+                                    {
+                                        // The total length is the 7-byte header, plus the data length
+                                        // at byte 6, plus 2 CRC bytes. A data length of 20 gives a
+                                        // 29-byte frame.
+                                        if ((NeedCRC == null) || ((bool)NeedCRC))
+                                            copy_buff_length = buff[6 + i] + 9;
+                                        else
+                                        {
+                                            i++;
+                                            buff_length--;
+                                            continue;
+                                        }
+                                    }
+                                    else
+                                        copy_buff_length = buff_length + 1;
+                                }
+                                else
+                                {
+                                    // Проверяем, какая длина полезных данных
+                                    if (buff_length >= 7)
+                                    {
+                                        if ((NeedCRC == null) || (!(bool)NeedCRC))
+                                            copy_buff_length = buff[6 + i] + 7;
+                                        else
+                                        {
+                                            // A frame without a CRC is skipped byte by byte once CRC
+                                            // mode is on. The same applies to a CRC frame when CRC
+                                            // mode is off (see above). This keeps a stray 0x80 in the
+                                            // data from being taken as a header.
+                                            i++;
+                                            buff_length--;
+                                            continue;
+                                        }
+                                    }
+                                    else
+                                        copy_buff_length = buff_length + 1;
+                                }
+
+                                // A declared length longer than 64 bytes cannot be a real frame, so
+                                // this 0x80 is treated as noise.
+                                if (copy_buff_length > FullFrameLength)
+                                {
+                                    i++;
+                                    buff_length--;
+                                    continue;
+                                }
+
+                                // Исследуем, достаточно ли байтов в принятом буфере для формирования полного пакета.
+                                // Если нет - нужно дозаполнить буфер, если да - обработать имеющиеся байты
+                                if (copy_buff_length > buff_length)
+                                {
+                                    Array.Copy(buff, i, buff2, 0, buff_length);
+                                    prev_bytes = buff_length;
+                                    break;
+                                }
+
+                                // Создание буфера, с которым работает функция обработки принятых данных
+                                Array.Copy(buff, i, buff1, 0, copy_buff_length);
+ 
+                                // Обработка принятого пакета
+                                PacketDecodeResult CurPacketDecodeStatus = Get_Mess_From_Array(worker, buff1, copy_buff_length);
+
+                                // Проверка, последний ли это пакет в посылке - если да, отправляем ответ, и перезапускаем таймер
+                                bool NeedSendAnswer = ((buff_length - copy_buff_length) < FullFrameLength);
+
+                                // В сих operator switch выявление результатов декодирования
+                                switch (CurPacketDecodeStatus)
+                                {
+                                    // Пакет принят корректно - отсылаем ответ
+                                    case PacketDecodeResult.pdrOk:
+                                        // если был пакет - завершаем таймер с пакетом ошибки crc
+                                        if (timer.IsRunning)
+                                            timer.Reset();
+                                        if (NeedSendAnswer)
+                                        {
+                                            Send_ACK(this.WaitHTMLPointer); //отправляем только если это последний пакет
+                                            this.timer.IsACK = true;
+                                            this.timer.Start();
+                                        }
+                                        i += copy_buff_length;
+                                        buff_length -= copy_buff_length;
+                                        break;
+                                    // Ошибка декодирования команды и CRC
+                                    case PacketDecodeResult.pdrError:
+                                        i++;
+                                        buff_length--;
+                                        break;
+                                    case PacketDecodeResult.pdrBadCRC:
+                                        if (NeedSendAnswer)
+                                            if (!timer.IsRunning) // первый битый пакет
+                                            {
+                                                Send_ACK(this.WaitHTMLPointer); //отправляем только если это последний кусок и этот пакет с ошибкой контрольной суммы
+                                                this.timer.IsACK = true;
+                                                this.timer.Start();
+                                            }
+                                        // A frame with a bad CRC is not skipped whole. Scanning moves
+                                        // one byte forward, since a real header may start inside it.
+                                        i++;
+                                        buff_length--;
+                                        break;
+                                    // Данные прибыли не в том месте
+                                    case PacketDecodeResult.pdrWrongPacketOffset:
+                                        // если смещение отличается, то запрашиваем ач
+                                        if (this.WaitHTMLPointer != this.REWLastPos)
+                                        {
+                                            Send_ACK_REW(this.WaitHTMLPointer); //отправляем только если не запрошен еще
+                                            this.REWLastPos = this.WaitHTMLPointer; //сохранили что запросили кусок обратно
+                                            this.timer.IsACK = false;
+                                            this.timer.Start();
+                                        }
+                                        i += copy_buff_length;
+                                        buff_length -= copy_buff_length;
+                                        break;
+
+                                    // Пакет - лицевой, отправляем успешнее подтверждение и очищаем буфер данных
+                                    case PacketDecodeResult.pdrEndOfFile:
+                                        // если был запрос - завершаем таймер
+                                        if (timer.IsRunning)
+                                        {
+                                            timer.Reset();
+                                        }
+                                        Send_ACK(this.WaitHTMLPointer);
+                                        this.REWLastPos = 0;
+                                        this.WaitHTMLPointer = 0;
+                                        i += copy_buff_length;
+                                        buff_length -= copy_buff_length;
+                                        break;
+                                    case PacketDecodeResult.pdrACK:
+                                    case PacketDecodeResult.pdrBREAK:
+                                        if (timer.IsRunning)
+                                            timer.Reset();
+
+                                        i += copy_buff_length;
+                                        buff_length -= copy_buff_length;
+                                        break;
+                                    // Неизвестная ошибка - (всегда недостижимо)
+                                    default:
+                                        i++;
+                                        buff_length--;
+                                        break;
+                                }
+                            }
+                            else
+                            {
+                                i++;
+                                buff_length--;
+                            }
+                        }
+                        // Проверка количества символов, ожидающих чтения в порту
+                        lock (lockThis)
+                        {
+                            try
+                            {
+                                if (this.IsOpen)
+                                    buff_length = this.BytesToRead;
+                                else
+                                    buff_length = 0;
+                            }
+                            catch
+                            {
+                                buff_length = 0;
+                            }
+                        }
+                    }
+                    System.Threading.Thread.Sleep(1);
                 }
-                System.Threading.Thread.Sleep(1);
             }
-            ReadFromPortThreadEvent.Set();
+            finally
+            {
+                ReadFromPortThreadEvent.Set();
+            }
         }
 
 
@@ -1340,76 +1350,82 @@ public class MySerialPort : System.IO.Ports.SerialPort
         {
             BackgroundWorker worker = sender as BackgroundWorker;
             bool IsConnected = true;
-            while (true)
+            try
             {
-                if (worker.CancellationPending)
+                while (true)
                 {
-                    e.Cancel = true;
-                    break;
-                }
-                // The top bit is masked so the tick count stays non-negative after TickCount
-                // wraps. This assumes CreationTime is produced the same way.
-                int TekTime = Environment.TickCount & Int32.MaxValue;
-                if (filename_queue.Count > 0)
-                {
-                    // A queued request is sent when sending is allowed. It is also sent if it has
-                    // waited longer than TimeWaitAnswer (10 s), so a lost reply cannot block the
-                    // queue forever.
-                    if ((filename_queue.CanSend == true) || // либо передачу сделать по любому
-                        ((TekTime - filename_queue.CreationTime) > TimeWaitAnswer)) // либо если кусок долго стоит
+                    if (worker.CancellationPending)
                     {
-                        // вытаскиваем новый запрос из очереди
-                        FrameName_and_FileName_Struct str = filename_queue.Get();
-                        // This must be set before NavigateTo so the reader drops any half-received
-                        // frame from the old page.
-                        lock (lockClean)
-                            this.NeedCleanBrokenBuff = true;
-                        // проьуем выполнить его на сервере
-                        if (NavigateTo(worker, str.FileName) == ExchangeResult.Ok)
+                        e.Cancel = true;
+                        break;
+                    }
+                    // The top bit is masked so the tick count stays non-negative after TickCount
+                    // wraps. This assumes CreationTime is produced the same way.
+                    int TekTime = Environment.TickCount & Int32.MaxValue;
+                    if (filename_queue.Count > 0)
+                    {
+                        // A queued request is sent when sending is allowed. It is also sent if it has
+                        // waited longer than TimeWaitAnswer (10 s), so a lost reply cannot block the
+                        // queue forever.
+                        if ((filename_queue.CanSend == true) || // либо передачу сделать по любому
+                            ((TekTime - filename_queue.CreationTime) > TimeWaitAnswer)) // либо если кусок долго стоит
                         {
-                            if (worker.WorkerReportsProgress)
-                                worker.ReportProgress(3);
-                            // Reconnection is reported only after a successful request that
-                            // follows a failure. It is not reported on the first success, because
-                            // IsConnected starts as true.
-                            if (!IsConnected)
+                            // вытаскиваем новый запрос из очереди
+                            FrameName_and_FileName_Struct str = filename_queue.Get();
+                            // This must be set before NavigateTo so the reader drops any half-received
+                            // frame from the old page.
+                            lock (lockClean)
+                                this.NeedCleanBrokenBuff = true;
+                            // проьуем выполнить его на сервере
+                            if (NavigateTo(worker, str.FileName) == ExchangeResult.Ok)
                             {
-                                IsConnected = true;
-                                string ss;
-                                lock (lockThis)
+                                if (worker.WorkerReportsProgress)
+                                    worker.ReportProgress(3);
+                                // Reconnection is reported only after a successful request that
+                                // follows a failure. It is not reported on the first success, because
+                                // IsConnected starts as true.
+                                if (!IsConnected)
                                 {
-                                    try
+                                    IsConnected = true;
+                                    string ss;
+                                    lock (lockThis)
                                     {
-                                        ss = PortName;
+                                        try
+                                        {
+                                            ss = PortName;
+                                        }
+                                        catch
+                                        {
+                                            ss = String.Empty;
+                                        }
                                     }
-                                    catch
-                                    {
-                                        ss = String.Empty;
-                                    }
+                                    if (worker.WorkerReportsProgress)
+                                        worker.ReportProgress(4, ss);
                                 }
-                                if (worker.WorkerReportsProgress)
-                                    worker.ReportProgress(4, ss);
                             }
-                        }
-                        else
-                        {
-                            // A failed request closes the port. Connection loss is reported only
-                            // once per drop, and sending is re-enabled so the next request can try
-                            // to reconnect.
-                            this.CloseCOMPort();
-                            if (IsConnected)
+                            else
                             {
-                                IsConnected = false;
-                                if (worker.WorkerReportsProgress)
-                                    worker.ReportProgress(5);
+                                // A failed request closes the port. Connection loss is reported only
+                                // once per drop, and sending is re-enabled so the next request can try
+                                // to reconnect.
+                                this.CloseCOMPort();
+                                if (IsConnected)
+                                {
+                                    IsConnected = false;
+                                    if (worker.WorkerReportsProgress)
+                                        worker.ReportProgress(5);
+                                }
+                                this.filename_queue.CanSend = true;
                             }
-                            this.filename_queue.CanSend = true;
                         }
                     }
+                    System.Threading.Thread.Sleep(1);
                 }
-                System.Threading.Thread.Sleep(1);
             }
-            FileNameWriteThreadEvent.Set();
+            finally
+            {
+                FileNameWriteThreadEvent.Set();
+            }
         }
 
     }
