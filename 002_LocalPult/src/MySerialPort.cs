@@ -416,6 +416,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
                     }
                 }
             }
+            rk.Close();
             return Names;
         }
 
@@ -690,6 +691,9 @@ public class MySerialPort : System.IO.Ports.SerialPort
                     // CloseCOMPort.
                     if (!this.IsOpen)
                         this.Open();
+                    // An ACK or BREAK that came late for an earlier send must not answer this one.
+                    if (!ACK_Send)
+                        autoEvent.Reset();
                     if (this.IsOpen)
                         this.Write(Send_Buf, 0, data_length);
                 }

@@ -21,7 +21,8 @@ namespace LocalPult
 
     public static void CleanUp()
     {
-      removal.Stop();
+      if (removal != null)
+        removal.Stop();
     }
 
     public static event EventArrivedEventHandler PortsChanged;

@@ -127,11 +127,11 @@ namespace LocalPult
       devBroadcastDeviceInterface.Size = Marshal.SizeOf(devBroadcastDeviceInterface);
 
       IntPtr devBroadcastDeviceInterfaceBuffer = Marshal.AllocHGlobal(devBroadcastDeviceInterface.Size);
-      // The buffer is never freed, so each registration holds its copy for the life of the
-      // process.
+      // The filter is only read during the call, so its buffer is freed right after it.
       Marshal.StructureToPtr(devBroadcastDeviceInterface, devBroadcastDeviceInterfaceBuffer, true);
 
       notificationHandle = RegisterDeviceNotification(windowHandle, devBroadcastDeviceInterfaceBuffer, 0/*DEVICE_NOTIFY_WINDOW_HANDLE*/);
+      Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
     }
 
     private static void UnregisterUsbDeviceNotification()
@@ -184,6 +184,7 @@ namespace LocalPult
               {
                 str = o.ToString();
               }
+              rKey.Close();
             }
           }
           break;
