@@ -160,19 +160,17 @@ public class MySerialPort : System.IO.Ports.SerialPort
 
         private void ReadFromPortThread_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            int k;
             // Progress reports still queued after cancellation are dropped.
             if ((sender as BackgroundWorker).CancellationPending) return;
             switch (e.ProgressPercentage)
             {
                 // PreLoad
                 case 0x00:
-                    this.OnProgressBarStart((int)(e.UserState));
+                    this.OnProgressBarStart((int)e.UserState);
                     break;
                 // Download
                 case 0x01:
-                    k = (int)e.UserState;
-                    this.OnProgressBarProcess(k);
+                    this.OnProgressBarProcess((int)e.UserState);
                     break;
                 // Close Download
                 case 0x02:
@@ -187,18 +185,16 @@ public class MySerialPort : System.IO.Ports.SerialPort
 
         private void FileNameWriteThread_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            int k;
             if ((sender as BackgroundWorker).CancellationPending) return;
             switch (e.ProgressPercentage)
             {
             // PreLoad
             case 0x00:
-                this.OnProgressBarStart((int)(e.UserState));
+                this.OnProgressBarStart((int)e.UserState);
                 break;
             // Upload
             case 0x01:
-                k = (int)e.UserState;
-                this.OnProgressBarProcess(k);
+                this.OnProgressBarProcess((int)e.UserState);
                 break;
             // Close Upload
             case 0x02:
@@ -210,8 +206,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
                 break;
             // Connect device
             case 0x04:
-                string ss = (string)e.UserState;
-                this.OnDeviceConnected(ss, NeedCRC == true);
+                this.OnDeviceConnected((string)e.UserState, NeedCRC == true);
                 break;
             // unconnect device
             case 0x05:
@@ -390,7 +385,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
         /// <returns>Список имен портов</returns>
         private Collection<string> MyGetPortNames()
         {
-            var Names = new Collection<string>(); ;
+            var Names = new Collection<string>();
             RegistryKey rk = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM");
             if (rk == null)
                 return Names;
@@ -475,11 +470,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
             // определяем, сколько полных пакетов потребуется для передачи
             length = str.Length / MaxChar; // всего передаем length+1 пакет
             tail = str.Length % MaxChar; // минус если 0 байтов не осталось остаток пакета
-            bool needprogress;
-            if (str.StartsWith("POST"))
-                needprogress = true;
-            else
-                needprogress = false;
+            bool needprogress = str.StartsWith("POST");
             if (needprogress)
                 if (worker.WorkerReportsProgress)
                     worker.ReportProgress(0, length);
@@ -550,7 +541,6 @@ public class MySerialPort : System.IO.Ports.SerialPort
         /// <returns></returns>
         private ExchangeResult Send_ACK(UInt32 offset)
         {
-            ASCIIEncoding asci = new ASCIIEncoding();
             // Формирование команды подтверждения
             Byte[] Send_Buff = new Byte[FullFrameLength];
             // Header
@@ -595,7 +585,6 @@ public class MySerialPort : System.IO.Ports.SerialPort
         /// <returns></returns>
         private ExchangeResult Send_ACK_REW(UInt32 offset)
         {
-            ASCIIEncoding asci = new ASCIIEncoding();
             // Формирование команды подтверждения
             Byte[] Send_Buff = new Byte[FullFrameLength];
             // Header
@@ -654,18 +643,17 @@ public class MySerialPort : System.IO.Ports.SerialPort
             if (NeedCRC != false)
             {
                 Data[1] += CRC_FRAME;
-                UInt16 crc = Crc16.ComputeChecksum(Data, (ushort)(data_length));
+                UInt16 crc = Crc16.ComputeChecksum(Data, data_length);
                 if ((crc & 0xFF) == 0x00)
                 {
                     Data[1] += REP_CRC_FRAME;
-                    crc = Crc16.ComputeChecksum(Data, (UInt16)data_length);
+                    crc = Crc16.ComputeChecksum(Data, data_length);
                 }
                 // The CRC is placed directly after the data: low byte at 7+count, high byte at
                 // 8+count.
                 Data[count + 8] = (byte)(crc >> 8 & 0xFF);
                 Data[count + 7] = (byte)(crc & 0xFF);
                 data_length += 2;
-                return Send_Mess_AutoEvent(Data, (byte)data_length, false, FileSendDelay);
             }
             return Send_Mess_AutoEvent(Data, (byte)data_length, false, FileSendDelay);
         }
@@ -891,7 +879,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
         /// </summary>
         public void StartExchange()
         {
-            FrameName_and_FileName_Struct frame = new FrameName_and_FileName_Struct(LocalPult.MySerialPort.StartPage, "");
+            FrameName_and_FileName_Struct frame = new FrameName_and_FileName_Struct(StartPage, "");
             // The start page is queued only while sending is allowed. While a request is in
             // flight, this call does nothing.
             if (filename_queue.CanSend == true)
@@ -973,8 +961,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
                             if (this.NeedCleanBrokenBuff)
                             {
                                 this.NeedCleanBrokenBuff = false;
-                                if (prev_bytes > 0)
-                                    prev_bytes = 0;
+                                prev_bytes = 0;
                             }
                         }
                         if (prev_bytes > 0)
@@ -1021,7 +1008,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
                         int i = 0;
                         while (buff_length > 0)
                         {
-                            if (buff[0 + i] == 0x80) 
+                            if (buff[i] == 0x80) 
                             {
                                 // проверим, содержит ли пакет CRC
                                 int copy_buff_length;
