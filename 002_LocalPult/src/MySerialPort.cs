@@ -478,7 +478,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
             // END).
             if (length == 0) // это последний пакет
             {
-                buff = Send_File_Name(str, 0, (byte)tail, 3);
+                buff = Send_File_Name(str, 0, (byte)tail, START_FRAME | END_FRAME);
                 if (buff == ExchangeResult.Error)
                 {
                     if (needprogress)
@@ -668,7 +668,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
         /// <returns></returns>
         private ExchangeResult Send_Mess_AutoEvent(Byte[] data, Byte data_length, bool ACK_Send, int SendDelay)
         {
-            Byte[] Send_Buf = new byte[64];
+            Byte[] Send_Buf = new byte[FullFrameLength];
             bool buff = true;
             data.CopyTo(Send_Buf, 0);
             lock (lockThis)
@@ -710,7 +710,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
         {
             // A BREAK has zero data length and offset. The device's echo of it shows whether it
             // uses CRC.
-            Byte[] Send_Buff = new Byte[64];
+            Byte[] Send_Buff = new Byte[FullFrameLength];
             // Header
             Send_Buff[0] = MID_FRAME;
             Send_Buff[1] = BREAK_FRAME;
@@ -902,8 +902,8 @@ public class MySerialPort : System.IO.Ports.SerialPort
             int buff_length;
 
             byte[] buff = new byte[131072];
-            byte[] buff1 = new byte[64];
-            byte[] buff2 = new byte[64];
+            byte[] buff1 = new byte[FullFrameLength];
+            byte[] buff2 = new byte[FullFrameLength];
 
             int prev_bytes = 0;
 
