@@ -395,19 +395,19 @@ public class MySerialPort : System.IO.Ports.SerialPort
                 // listed. From each value, only the first "COM" plus the digits after it is kept.
                 if (s.Contains("USBSER") || s.Contains("VCP") || s.Contains("Serial") || s.Contains("mxuport"))
                 {
-                    string buff = rk.GetValue(s).ToString();
-                    string buff1 = buff.Replace("COM", "");
-                    string rslt = "COM";
+                    string value = rk.GetValue(s).ToString();
+                    string withoutCOM = value.Replace("COM", "");
+                    string portName = "COM";
                     // Values without "COM" in them are skipped.
-                    if (buff1 != buff)
+                    if (withoutCOM != value)
                     {
-                        for (int i = 0; i < buff1.Length; i++)
+                        for (int i = 0; i < withoutCOM.Length; i++)
                         {
-                            if (!Char.IsDigit(buff1[i]))
+                            if (!Char.IsDigit(withoutCOM[i]))
                                 break;
-                            rslt += buff1[i];
+                            portName += withoutCOM[i];
                         }
-                        Names.Add(rslt);
+                        Names.Add(portName);
                     }
                 }
             }
@@ -421,7 +421,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
         /// <returns>Если нет - пустая строка, если есть - имя порта</returns>
         private string Find_Device_COM_Port()
         {
-            string buff = "";
+            string portName = "";
             foreach (string s in MyGetPortNames())
             {
                 lock (lockThis)
@@ -441,13 +441,13 @@ public class MySerialPort : System.IO.Ports.SerialPort
                 // left open.
                 if (this.Check_Connection() == ExchangeResult.Ok)
                 {
-                    buff = s;
+                    portName = s;
                     break;
                 }
                 this.CloseCOMPort();
             }
 
-            return buff;
+            return portName;
         }
 
         /// <summary>
@@ -462,7 +462,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
             int tail = 0;
             byte Status;
 
-            ExchangeResult buff = ExchangeResult.Error;
+            ExchangeResult result = ExchangeResult.Error;
             // While NeedCRC is still unknown, the shorter CRC payload limit is used: 55 characters
             // with a CRC, 57 without, leaving room for the 7-byte header and 2 CRC bytes within
             // 64.
@@ -478,14 +478,14 @@ public class MySerialPort : System.IO.Ports.SerialPort
             // END).
             if (length == 0) // это последний пакет
             {
-                buff = Send_File_Name(str, 0, (byte)tail, START_FRAME | END_FRAME);
-                if (buff == ExchangeResult.Error)
+                result = Send_File_Name(str, 0, (byte)tail, START_FRAME | END_FRAME);
+                if (result == ExchangeResult.Error)
                 {
                     if (needprogress)
                         if (worker.WorkerReportsProgress)
                             worker.ReportProgress(2);
                     this.CloseCOMPort();
-                    return buff;
+                    return result;
                 }
             }
             else
@@ -501,14 +501,14 @@ public class MySerialPort : System.IO.Ports.SerialPort
                     if (tail == 0 && length == 1)
                         Status = END_FRAME | START_FRAME;//это последний полный пакет 
                                         //если в нем не осталось остатка и пакет всего один
-                    buff = Send_File_Name(str, (i - 1) * MaxChar, (byte)MaxChar, Status);
-                    if (buff == ExchangeResult.Error)
+                    result = Send_File_Name(str, (i - 1) * MaxChar, (byte)MaxChar, Status);
+                    if (result == ExchangeResult.Error)
                     {
                         if (needprogress)
                             if (worker.WorkerReportsProgress)
                                 worker.ReportProgress(2);
                         this.CloseCOMPort();
-                        return buff;
+                        return result;
                     }
                     if (needprogress)
                         if (worker.WorkerReportsProgress)
@@ -516,14 +516,14 @@ public class MySerialPort : System.IO.Ports.SerialPort
                 }
                 if (tail != 0) // в пакете остался остаток либо в файле не достаточно 
                 {
-                    buff = Send_File_Name(str, length * MaxChar, (byte)tail, END_FRAME);
-                    if (buff == ExchangeResult.Error)
+                    result = Send_File_Name(str, length * MaxChar, (byte)tail, END_FRAME);
+                    if (result == ExchangeResult.Error)
                     {
                         if (needprogress)
                             if (worker.WorkerReportsProgress)
                                 worker.ReportProgress(2);
                         this.CloseCOMPort();
-                        return buff;
+                        return result;
                     }
                 }
             }
@@ -669,7 +669,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
         private ExchangeResult Send_Mess_AutoEvent(Byte[] data, Byte data_length, bool ACK_Send, int SendDelay)
         {
             Byte[] Send_Buf = new byte[FullFrameLength];
-            bool buff = true;
+            bool answered = true;
             data.CopyTo(Send_Buf, 0);
             lock (lockThis)
             {
@@ -695,8 +695,8 @@ public class MySerialPort : System.IO.Ports.SerialPort
             // or BREAK.
             if (!ACK_Send)
                 if (!autoEvent.WaitOne(SendDelay, false))
-                    buff = false;
-            if (buff)
+                    answered = false;
+            if (answered)
                 return ExchangeResult.Ok;
             return ExchangeResult.Error;
         }
@@ -754,8 +754,8 @@ public class MySerialPort : System.IO.Ports.SerialPort
         /// <param name="filename"></param>
         public void SetQueueFileName(string filename, string framename)
         {
-            FrameName_and_FileName_Struct str = new FrameName_and_FileName_Struct(filename, framename);
-            filename_queue.Set(str);
+            FrameName_and_FileName_Struct request = new FrameName_and_FileName_Struct(filename, framename);
+            filename_queue.Set(request);
         }
 
         /// <summary>
@@ -879,11 +879,11 @@ public class MySerialPort : System.IO.Ports.SerialPort
         /// </summary>
         public void StartExchange()
         {
-            FrameName_and_FileName_Struct frame = new FrameName_and_FileName_Struct(StartPage, "");
+            FrameName_and_FileName_Struct request = new FrameName_and_FileName_Struct(StartPage, "");
             // The start page is queued only while sending is allowed. While a request is in
             // flight, this call does nothing.
             if (filename_queue.CanSend == true)
-                filename_queue.Set(frame);
+                filename_queue.Set(request);
         }
 
         private UInt32 CalcOffset(Byte[] buff)
@@ -902,8 +902,8 @@ public class MySerialPort : System.IO.Ports.SerialPort
             int buff_length;
 
             byte[] buff = new byte[131072];
-            byte[] buff1 = new byte[FullFrameLength];
-            byte[] buff2 = new byte[FullFrameLength];
+            byte[] frame_buff = new byte[FullFrameLength];
+            byte[] prev_buff = new byte[FullFrameLength];
 
             int prev_bytes = 0;
 
@@ -968,7 +968,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
                         {
                             // The held partial frame goes first, and the new read lands after it.
                             // buff_length then counts both parts.
-                            Array.Copy(buff2, 0, buff, 0, prev_bytes);
+                            Array.Copy(prev_buff, 0, buff, 0, prev_bytes);
                             lock (lockThis)
                             {
                                 try
@@ -1067,16 +1067,16 @@ public class MySerialPort : System.IO.Ports.SerialPort
                                 // Если нет - нужно дозаполнить буфер, если да - обработать имеющиеся байты
                                 if (copy_buff_length > buff_length)
                                 {
-                                    Array.Copy(buff, i, buff2, 0, buff_length);
+                                    Array.Copy(buff, i, prev_buff, 0, buff_length);
                                     prev_bytes = buff_length;
                                     break;
                                 }
 
                                 // Создание буфера, с которым работает функция обработки принятых данных
-                                Array.Copy(buff, i, buff1, 0, copy_buff_length);
+                                Array.Copy(buff, i, frame_buff, 0, copy_buff_length);
  
                                 // Обработка принятого пакета
-                                PacketDecodeResult CurPacketDecodeStatus = Get_Mess_From_Array(worker, buff1, copy_buff_length);
+                                PacketDecodeResult CurPacketDecodeStatus = Get_Mess_From_Array(worker, frame_buff, copy_buff_length);
 
                                 // Проверка, последний ли это пакет в посылке - если да, отправляем ответ, и перезапускаем таймер
                                 bool NeedSendAnswer = ((buff_length - copy_buff_length) < FullFrameLength);
@@ -1362,13 +1362,13 @@ public class MySerialPort : System.IO.Ports.SerialPort
                             ((TekTime - filename_queue.CreationTime) > TimeWaitAnswer)) // либо если кусок долго стоит
                         {
                             // вытаскиваем новый запрос из очереди
-                            FrameName_and_FileName_Struct str = filename_queue.Get();
+                            FrameName_and_FileName_Struct request = filename_queue.Get();
                             // This must be set before NavigateTo so the reader drops any half-received
                             // frame from the old page.
                             lock (lockClean)
                                 this.NeedCleanBrokenBuff = true;
                             // проьуем выполнить его на сервере
-                            if (NavigateTo(worker, str.FileName) == ExchangeResult.Ok)
+                            if (NavigateTo(worker, request.FileName) == ExchangeResult.Ok)
                             {
                                 if (worker.WorkerReportsProgress)
                                     worker.ReportProgress(3);
@@ -1378,20 +1378,20 @@ public class MySerialPort : System.IO.Ports.SerialPort
                                 if (!IsConnected)
                                 {
                                     IsConnected = true;
-                                    string ss;
+                                    string portName;
                                     lock (lockThis)
                                     {
                                         try
                                         {
-                                            ss = PortName;
+                                            portName = PortName;
                                         }
                                         catch
                                         {
-                                            ss = String.Empty;
+                                            portName = String.Empty;
                                         }
                                     }
                                     if (worker.WorkerReportsProgress)
-                                        worker.ReportProgress(4, ss);
+                                        worker.ReportProgress(4, portName);
                                 }
                             }
                             else
