@@ -160,19 +160,19 @@ namespace LocalPult
           string data = devBroadcastDeviceInterface.Name;
           // Interface names look like \\?\USB#VID_xxxx&PID_yyyy#serial#{guid}, so the parts split
           // on '#' give the enumerator, the hardware id and the instance id.
-          string[] mataches = data.Split('#');
+          string[] parts = data.Split('#');
 
-          if (mataches.Length >= 3)
+          if (parts.Length >= 3)
           {
             // Text after "?\" is the enumerator, e.g. "USB", which is the first key level under
             // Enum.
-            string dataTwo = mataches[0].Substring(mataches[0].IndexOf("?\\") + 2);
-            string dataThree = mataches[1];
-            string dataFour = mataches[2];
+            string enumerator = parts[0].Substring(parts[0].IndexOf("?\\") + 2);
+            string hardwareId = parts[1];
+            string instanceId = parts[2];
 
-            string FriendlyName = @"SYSTEM\CurrentControlSet\Enum\" + dataTwo + @"\" + dataThree + @"\" + dataFour + @"\Device Parameters";
+            string keyPath = @"SYSTEM\CurrentControlSet\Enum\" + enumerator + @"\" + hardwareId + @"\" + instanceId + @"\Device Parameters";
 
-            RegistryKey rKey = Registry.LocalMachine.OpenSubKey(FriendlyName);
+            RegistryKey rKey = Registry.LocalMachine.OpenSubKey(keyPath);
 
 
             if (rKey != null)
