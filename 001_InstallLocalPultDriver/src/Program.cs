@@ -73,10 +73,10 @@ namespace InstallLocalPultDriver
             if ((ushort)((Environment.OSVersion.Version.Major << 8) | Environment.OSVersion.Version.Minor) < 0xA00)
             {
                 // opening the .exe directory, constructing a path to the .INF file
-                string infPath = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
+                string infPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
                 // The INF must sit in the same directory as the executable, under exactly this
                 // file name. The path is absolute because setupapi needs a full path.
-                infPath += System.IO.Path.DirectorySeparatorChar + "usb_com_port.inf";
+                infPath += Path.DirectorySeparatorChar + "usb_com_port.inf";
 
                 // CopyStyle is passed as 0, so none of the OemCopyStyle flags apply. The bool
                 // result maps to the exit code: true gives 1 and false gives 0. On false, the

@@ -626,7 +626,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
         private ExchangeResult Send_File_Name(string str, int offset, byte count, byte Status)
         {
             // Генерация буфера для передач
-            Encoding Win1251Encoding = System.Text.Encoding.GetEncoding(1251);
+            Encoding Win1251Encoding = Encoding.GetEncoding(1251);
             var Data = new Byte[FullFrameLength];
             Data[0] = 0x00;
             Data[1] = Status;
@@ -772,7 +772,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
             return HTML.FromHTMLToString();
         }
 
-        public System.IO.MemoryStream HTMLCopyToMemoryStream()
+        public MemoryStream HTMLCopyToMemoryStream()
         {
             return HTML.CopyToMemoryStream();
         }
@@ -1180,7 +1180,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
                             }
                         }
                     }
-                    System.Threading.Thread.Sleep(1);
+                    Thread.Sleep(1);
                 }
             }
             finally
@@ -1410,7 +1410,7 @@ public class MySerialPort : System.IO.Ports.SerialPort
                             }
                         }
                     }
-                    System.Threading.Thread.Sleep(1);
+                    Thread.Sleep(1);
                 }
             }
             finally
